@@ -4,8 +4,6 @@ using UnityEngine.EventSystems;
 using System.Collections;
 using System;
 using Overly.Data;
-using Overly.Menu;
-using StateControl.Definitions;
 
 namespace Overly{
     public class GalleryControll : Singleton<GalleryControll>{

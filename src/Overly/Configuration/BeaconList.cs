@@ -10,6 +10,7 @@
 namespace Overly.Configuration
 {
     using System;
+    using EventHandler = Overly.EventHandler;
     using System.Collections.Generic;
     using UnityEngine;
     using UnityEngine.UI;

@@ -52,24 +52,11 @@ namespace Overly.Tests
         /// <summary>Sets a serialized (possibly private, possibly inherited) field, as the scene would; a string names an enum value.</summary>
         protected static T Set<T>(T target, string field, object value)
         {
-            var f = Field(target.GetType(), field);
-            f.SetValue(target, f.FieldType.IsEnum && value is string s ? Enum.Parse(f.FieldType, s) : value);
+            EngineHost.SetField(target, field, value);
             return target;
         }
 
-        protected static object Get(object target, string field) => Field(target.GetType(), field).GetValue(target);
-
-        private static FieldInfo Field(Type type, string name)
-        {
-            for (var t = type; t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        ?? t.GetField("<" + name + ">k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
-                    return f;
-            }
-            throw new MissingFieldException(type.Name, name);
-        }
+        protected static object Get(object target, string field) => EngineHost.GetField(target, field);
 
         protected static AnimationCurve Linear(float duration = 1f) =>
             new AnimationCurve(new Keyframe(0, 0, 1 / duration, 1 / duration), new Keyframe(duration, 1, 1 / duration, 1 / duration));

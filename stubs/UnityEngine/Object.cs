@@ -144,6 +144,7 @@ namespace UnityEngine
             if (type == typeof(Transform))
                 return transform;
             var c = (Component)Activator.CreateInstance(type, true);
+            PlayerLoop.FillSerialized(c);
             if (c is RectTransform rect)
             {
                 if (transform is RectTransform existing)

@@ -318,6 +318,30 @@ namespace UnityEngine
                 }
         }
 
+        // As the engine's serializer leaves them: serialized strings, arrays, lists and serializable
+        // classes of a new script are empty, never null.
+        internal static void FillSerialized(object target, int depth = 0)
+        {
+            for (var t = target.GetType(); depth < 4 && t != typeof(object) && t.Assembly != typeof(PlayerLoop).Assembly; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var type = f.FieldType;
+                    if (f.GetValue(target) != null || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || typeof(Object).IsAssignableFrom(type))
+                        continue;
+                    if (type == typeof(string))
+                        f.SetValue(target, string.Empty);
+                    else if (type.IsArray)
+                        f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                    else if (type.IsSerializable && !type.IsAbstract && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                    {
+                        var value = Activator.CreateInstance(type, true);
+                        f.SetValue(target, value);
+                        if (type.Assembly != typeof(object).Assembly)
+                            FillSerialized(value, depth + 1);
+                    }
+                }
+        }
+
         private static object Copy(object value, Dictionary<object, object> map)
         {
             switch (value)

@@ -2,12 +2,14 @@
  * Stand-in for the game engine's runtime services (Time, Screen, Input, Camera, Application,
  * PlayerPrefs, Debug, SystemInfo, Handheld, Resources, SceneManager), written for this project from
  * how its scripts call them, and EngineHost: the host hooks that the engine's editor and devices
- * would give (run frames, press keys, touches, clicks, drags, screen, gyroscope, paths, prefabs).
+ * would give (run frames, press keys, touches, clicks, drags, screen, gyroscope, paths, prefabs,
+ * serialized fields).
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -93,6 +95,27 @@ namespace UnityEngine
             Application.persistentDataPath = persistentDataPath;
             Application.streamingAssetsPath = streamingAssetsPath;
             PlayerPrefs.values = null;
+        }
+
+        // Sets a serialized field (private or inherited too), as loading a scene does; a string names an enum value.
+        public static void SetField(object target, string field, object value)
+        {
+            var f = Field(target.GetType(), field);
+            f.SetValue(target, f.FieldType.IsEnum && value is string s ? Enum.Parse(f.FieldType, s) : value);
+        }
+
+        public static object GetField(object target, string field) => Field(target.GetType(), field).GetValue(target);
+
+        private static FieldInfo Field(Type type, string name)
+        {
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                var f = t.GetField(name, flags) ?? t.GetField("<" + name + ">k__BackingField", flags);
+                if (f != null)
+                    return f;
+            }
+            throw new MissingFieldException(type.Name, name);
         }
 
         // An active object kept out of the scene: it never runs, and Instantiate copies it into the scene.

@@ -102,7 +102,7 @@ namespace Overly
             string range = (string)args[5];
             Vector3 blip = (Vector3)args[6];
 
-            ObjectDescriptor node = new ObjectDescriptor(uuid, qua, cType, pictureName, URL, range, blip);
+            ObjectDescriptor node = new ObjectDescriptor(uuid.ToLower(), qua, cType, pictureName, URL, range, blip);
             AddOrUpdateObject(node);
             SaveDataToJSON();
         }

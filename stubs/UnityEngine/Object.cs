@@ -323,7 +323,13 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get { return parentTransform == null ? localRotation : parentTransform.rotation * localRotation; }
-            set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
+            set
+            {
+                // The engine takes an all-zero quaternion (new Quaternion()) as no rotation.
+                if (value.x == 0 && value.y == 0 && value.z == 0 && value.w == 0)
+                    value = Quaternion.identity;
+                localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+            }
         }
 
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);

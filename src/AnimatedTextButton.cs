@@ -22,7 +22,7 @@ public class AnimatedTextButton : MonoBehaviour {
     /// </summary>
     public string fishName = "Fish here!";
 
-    private void Start()
+    private void Awake()
     {
         TextInstance = GetComponent<Text>();
     }

@@ -59,6 +59,7 @@ namespace UnityEngine
         internal Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitFor;
         internal double resumeAt;
+        internal int steppedFrame;
         internal bool done;
     }
 
@@ -160,8 +161,10 @@ namespace UnityEngine
             foreach (var b in LiveObjects().SelectMany(Behaviours).Where(b => b.running && b.started))
                 if (b.running)
                     Send(b, "Update");
+            // As in the engine, a coroutine resumes at the earliest on the frame after the one it last ran
+            // in (one started in this frame's Start or Update waits for the next frame).
             foreach (var c in coroutines.ToList())
-                if (!c.done && Ready(c))
+                if (!c.done && c.steppedFrame < Time.frameCount && Ready(c))
                     Step(c);
             coroutines.RemoveAll(c => c.done);
             foreach (var pair in toDestroy.Where(p => p.Value <= time + 1e-6).ToList())
@@ -206,6 +209,7 @@ namespace UnityEngine
 
         private static void Step(Coroutine c)
         {
+            c.steppedFrame = Time.frameCount;
             while (!c.done)
             {
                 var top = c.stack.Peek();

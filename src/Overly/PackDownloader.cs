@@ -435,6 +435,8 @@ namespace Overly
                             File.Delete(mov.path);
                         }
                     }
+
+                    SerializeData(localData, persistentDataPath + $"/RemoteData/{localData.instanceID}.json");
                 }
             }
 

@@ -4,6 +4,7 @@
  * Texture2D.LoadImage takes the size from a PNG or JPEG header and fails on other bytes.
  */
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -70,8 +71,8 @@ namespace UnityEngine
                 return false;
             if (data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
             {
-                width = BigEndian(data, 16, 4);
-                height = BigEndian(data, 20, 4);
+                width = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16));
+                height = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20));
                 return true;
             }
             if (data[0] != 0xFF || data[1] != 0xD8)
@@ -81,21 +82,13 @@ namespace UnityEngine
                 int marker = data[i + 1];
                 if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
                 {
-                    height = BigEndian(data, i + 5, 2);
-                    width = BigEndian(data, i + 7, 2);
+                    height = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(i + 5));
+                    width = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(i + 7));
                     return true;
                 }
-                i += 2 + BigEndian(data, i + 2, 2);
+                i += 2 + BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(i + 2));
             }
             return false;
-        }
-
-        private static int BigEndian(byte[] data, int offset, int count)
-        {
-            int value = 0;
-            for (int i = 0; i < count; i++)
-                value = value << 8 | data[offset + i];
-            return value;
         }
     }
 

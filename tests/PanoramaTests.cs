@@ -27,18 +27,20 @@ public class PanoramaTests : SceneTest
     float Alpha(int sphere) => holder.GetChild(sphere).GetComponentInChildren<Renderer>().material.color.a;
 
     // 13 spheres ("hall" is 3, "yard" is 5); the packs are on disk without their two images, fetched one a
-    // frame: the second is still missing when Build returns, before the pins get content.
-    private void Build(bool complex = false)
+    // frame: the second is still missing when Build returns, before the pins get content. With a server's
+    // url, a first start: nothing is on disk and Build returns once the locations are loaded.
+    private void Build(bool complex = false, string url = null)
     {
-        string d = dataPath, i = $"file://{d}/i.jpg", j = $"file://{d}/j.jpg";
+        string d = dataPath, at = url ?? $"file://{d}/", i = at + "i.jpg", j = at + "j.jpg";
         File.WriteAllText(d + "/i.jpg", "");
         File.WriteAllText(d + "/j.jpg", "");
-        File.WriteAllText(d + "/loc.json", FoundationTests.Locations.Replace("http://x/", $"file://{d}/"));
+        File.WriteAllText(d + "/loc.json", FoundationTests.Locations.Replace("http://x/", at));
         Directory.CreateDirectory(d + "/RemoteData");
         foreach (var id in new[] { "a", "b" })
         {
             File.WriteAllText($"{d}/{id}.json", $$"""{"galleryList":[{"path":"{{i}}"},{"path":"{{j}}"}]}""");
-            File.WriteAllText($"{d}/RemoteData/0x{id}{id}{id}.json",
+            if (url == null)
+                File.WriteAllText($"{d}/RemoteData/0x{id}{id}{id}.json",
                 $$"""{"instanceID":"0x{{id}}{{id}}{{id}}","listOfImages":[{"url":"{{i}}","path":""},{"url":"{{j}}","path":""}]}""");
         }
 
@@ -81,7 +83,7 @@ public class PanoramaTests : SceneTest
             go.SetActive(true);
         EngineHost.Frame();
         loader.LoadFomFile();
-        Assert.True(EngineHost.RunUntil(() => ((IList)Get(pd, "localBeaconData")).Count == 2));
+        Assert.True(EngineHost.RunUntil(() => url != null ? (bool)Get(pd, "isLoaded") : ((IList)Get(pd, "localBeaconData")).Count == 2));
         app.GetComponent<BeaconHandler>().ActivateScanning();
         EventHandler.AddListener(eventChannels.beaconChannel, beaconChannelEvents.gotClose, got.Add);
     }
@@ -104,6 +106,18 @@ public class PanoramaTests : SceneTest
         var pin = holder.GetChild(3).GetChild(0).GetChild(0);
         Assert.Equal(1f, pin.GetComponent<SpriteRenderer>().color.a);
         Assert.True(pin.GetComponent<BoxCollider2D>().enabled);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void BeaconBeforeThePackArrivesAsksForTheWholePackFirst()
+    {
+        using var server = new ContentServer(dataPath);
+        Build(url: server.BaseUrl);
+        EngineHost.Frame();
+        BeaconRadio.See(B("0xAAA", 1));
+        Assert.Equal(new[] { "0xaaa" }, (Queue<string>)Get(pd, "priorityQueue"));
+        Assert.True(EngineHost.RunUntil(() => Directory.Exists(dataPath + "/RemoteData/0xaaa") && Directory.GetFiles(dataPath + "/RemoteData/0xaaa").Length == 2));
         Assert.Empty(Errors);
     }
 

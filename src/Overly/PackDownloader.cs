@@ -68,7 +68,7 @@ namespace Overly
         {
             LocalData data = localBeaconData.Find(x => x.instanceID == uuid);
 
-            if (data.listOfVideoData.Count > 0 && String.IsNullOrEmpty(data.listOfVideoData[data.listOfVideoData.Count - 1].url))
+            if (data != null && data.listOfVideoData.Count > 0 && String.IsNullOrEmpty(data.listOfVideoData[data.listOfVideoData.Count - 1].url))
             {
                 data.listOfVideoData.Remove(data.listOfVideoData[data.listOfVideoData.Count - 1]);
             }

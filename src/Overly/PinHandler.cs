@@ -177,7 +177,7 @@ namespace Overly
         {
             PackDownloader.LocalData fromDownloader = Singleton<PackDownloader>.instance.GetDataByUUID(name);
             
-            int firstMissingImageIndex = fromDownloader.listOfImageData.FindIndex(x => x.path == string.Empty);
+            int firstMissingImageIndex = fromDownloader == null ? 0 : fromDownloader.listOfImageData.FindIndex(x => x.path == string.Empty);
             if (firstMissingImageIndex < 0)
             {
                 firstMissingImageIndex = fromDownloader.listOfVideoData.FindIndex(x => x.path == string.Empty);

@@ -244,7 +244,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => running;
     }
 
     public class MonoBehaviour : Behaviour

@@ -243,7 +243,6 @@ namespace UnityEngine
                     PlayerLoop.Refresh(go, false);
             }
         }
-
     }
 
     public class MonoBehaviour : Behaviour

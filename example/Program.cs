@@ -88,7 +88,7 @@ public static class Program
         var names = Make("Name", null, typeof(NameHolder), typeof(Animator)).GetComponent<NameHolder>();
         Set(names, "toUseAnim", names.GetComponent<Animator>());
         Set(names, "erorrAnim", names.GetComponent<Animator>());
-        Set(Make("Legal", null, typeof(LegalHandler), typeof(Animator)).GetComponent<LegalHandler>(), "anim", null);
+        Make("Legal", null, typeof(LegalHandler));
         Onboarding(canvas.transform);
         var content = ContentPanel(canvas.transform);
 
@@ -141,15 +141,15 @@ public static class Program
 
     private static GameObject PinPrefab()
     {
-        var pin = new GameObject("Pin", typeof(PinHandler), typeof(SpriteRenderer), typeof(BoxCollider2D));
-        var handler = pin.GetComponent<PinHandler>();
-        Set(handler, "inactive", new GameObject("Inactive", typeof(SpriteRenderer)));
-        Set(handler, "debugCanvas", new GameObject("Debug", typeof(Text)));
-        Set(handler, "lightbulb", new GameObject("Lightbulb").transform);
-        Set(handler, "loadingSprites", new[] { new Sprite(), new Sprite(), new Sprite() });
-        foreach (var child in new[] { "inactive", "debugCanvas", "lightbulb" })
-            ((EngineHost.GetField(handler, child) as GameObject)?.transform ?? (Transform)EngineHost.GetField(handler, child)).SetParent(pin.transform);
+        var pin = new GameObject("Pin");
         EngineHost.MarkPrefab(pin);
+        var handler = pin.AddComponent<PinHandler>();
+        pin.AddComponent<SpriteRenderer>();
+        pin.AddComponent<BoxCollider2D>();
+        Set(handler, "inactive", Make("Inactive", pin.transform, typeof(SpriteRenderer)));
+        Set(handler, "debugCanvas", Make("Debug", pin.transform, typeof(Text)));
+        Set(handler, "lightbulb", Make("Lightbulb", pin.transform).transform);
+        Set(handler, "loadingSprites", new[] { new Sprite(), new Sprite(), new Sprite() });
         return pin;
     }
 

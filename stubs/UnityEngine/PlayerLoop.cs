@@ -159,8 +159,7 @@ namespace UnityEngine
                 Send(b, "Start");
             }
             foreach (var b in LiveObjects().SelectMany(Behaviours).Where(b => b.running && b.started))
-                if (b.running)
-                    Send(b, "Update");
+                Send(b, "Update");
             // As in the engine, a coroutine resumes at the earliest on the frame after the one it last ran
             // in (one started in this frame's Start or Update waits for the next frame).
             foreach (var c in coroutines.ToList())

@@ -132,8 +132,24 @@ public class PanoramaTests : SceneTest
         BeaconRadio.See(B("0xaaa", 0.5), B("0xbbb", 1.5));
         Assert.Equal(new object[] { "0xaaa", new Quaternion(0, 0.7071f, 0, 0.7071f) }, Assert.Single(got).args);
 
+        EngineHost.Frames(40);
         BeaconRadio.See(B("0xaaa", 1), B("0xbbb", 0.5));
         Assert.Equal("0xbbb", got[1].args[0]);
+    }
+
+    [Fact]
+    public void BeaconNearestDuringASphereChangeIsAnnouncedOnceItIsOver()
+    {
+        Build();
+        BeaconRadio.See(B("0xaaa", 1));
+        EngineHost.Frames(15);
+        for (int scan = 0; scan < 30; scan++, EngineHost.Frames(2))
+            BeaconRadio.See(B("0xbbb", 1));
+        Assert.Equal(new[] { "0xaaa", "0xbbb" }, got.ConvertAll(e => (string)e.args[0]));
+        EngineHost.Frames(40);
+        Assert.Equal((5, 1f), (sh.currentIndex, Alpha(5)));
+        Assert.True(pan.rotation == Quaternion.identity && turner.rotation == Quaternion.identity);
+        Assert.Empty(Errors);
     }
 
     [Fact]

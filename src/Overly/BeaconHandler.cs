@@ -5,7 +5,7 @@ namespace Overly
 {
     /// <summary>
     /// Scans for beacons and announces on beaconChannel/gotClose, as [uuid, lookRotation], the nearest
-    /// configured Eddystone-UID beacon once it is within its object's range.
+    /// configured Eddystone-UID beacon once it is within its object's range and no sphere change or turn is running.
     /// </summary>
     public class BeaconHandler : MonoBehaviour
     {
@@ -36,7 +36,9 @@ namespace Overly
             }
 
             if (nearest == null || nearest.accuracy >= objects[nearest.instance.ToLower()].detectionRange ||
-                nearest.instance.ToLower() == lastAnnounced)
+                nearest.instance.ToLower() == lastAnnounced ||
+                (Singleton<SphereHandler>.instance?.transitionRunning ?? false) ||
+                (Singleton<RotationHandler>.instance?.lockRotation ?? false))
             {
                 return;
             }

@@ -201,6 +201,27 @@ namespace Overly.Tests
         }
 
         [Fact]
+        public void PackWhoseServerRefusesAtFirstIsRecordedWithItsFilesOnceItAnswers()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Pack("0xa", "a1.png");
+            App(Loc("0xa", "hall", $"http://127.0.0.1:{port}/0xa.json"));
+            EngineHost.Frames(10);
+            Pin("0xa").CheckStatus();
+            EngineHost.Frames(10);
+            Assert.Contains(Errors, l => l.Contains("refused"));
+
+            using (new ContentServer(site, port))
+                Assert.True(EngineHost.RunUntil(() => EngineHost.Logs.Contains("0xa is 100% done")));
+            Assert.Equal(2, Paths("0xa").Count);
+            foreach (var path in Paths("0xa").Values)
+                Assert.Contains(path, File.ReadAllText(Remote + ".json"));
+        }
+
+        [Fact]
         public void LaterStartsFetchWhatTheServerAddedAndDeleteWhatItRemoved()
         {
             App(Loc("0xa", "hall", Pack("0xa", "a1.png", "a2.png")));

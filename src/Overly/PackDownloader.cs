@@ -129,6 +129,7 @@ namespace Overly
                 {
                     Debug.LogError(req.error);
                     toGet.Enqueue(use);
+                    yield break;
                 }
                 
                 string json = req.downloadHandler.text;
@@ -308,6 +309,12 @@ namespace Overly
             {
                 yield return StartCoroutine(DownloadData(dict[uuid]));
                 index = localBeaconData.FindIndex(x => x.instanceID == uuid);
+            }
+
+            if (index == -1)
+            {
+                priorityMode = false;
+                yield break;
             }
 
             LocalData data = localBeaconData[index];

@@ -1,4 +1,4 @@
-// Stand-in for the content server: serves one folder over plain HTTP on 127.0.0.1 at a free port
+// Stand-in for the content server: serves one folder over plain HTTP on 127.0.0.1 at a free port, or a given one
 // (GET of a file under the root gives 200 and its bytes, anything else 404). Every connection gets
 // its own thread, so it answers even while the caller blocks in a synchronous request.
 using System;
@@ -15,10 +15,10 @@ public sealed class ContentServer : IDisposable
 
     public string BaseUrl { get; }
 
-    public ContentServer(string rootFolder)
+    public ContentServer(string rootFolder, int port = 0)
     {
         root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder)) + Path.DirectorySeparatorChar;
-        listener = new TcpListener(IPAddress.Loopback, 0);
+        listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
         new Thread(Accept) { IsBackground = true, Name = "ContentServer" }.Start();

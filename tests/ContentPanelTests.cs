@@ -165,6 +165,20 @@ public class ContentPanelTests : SceneTest
     }
 
     [Fact]
+    public void SeekToTheVeryStartPutsTheVideoAtItsStart()
+    {
+        Open();
+        cc.ContentButton("Video");
+        gm.PlayVideo();
+        Assert.True(RunUntil(() => mp.GetSeekBarValue() > 0.1f));
+        ((EventSystem)Get(gm, "system")).SetSelectedGameObject(slider.gameObject);
+        SetMouse(default, true);
+        gm.OnSliderChange(slider.value = 0f);
+        Frames(2);
+        Assert.True(mp.GetSeekBarValue() < 0.05f && slider.value < 0.05f);
+    }
+
+    [Fact]
     public void TextZoomsByPinchNotBelowTenUntilTheContentCloses()
     {
         Open();

@@ -63,7 +63,7 @@ namespace Overly
 
             if (system.currentSelectedGameObject != timeSlider.gameObject || (!Input.GetMouseButton(0) && Input.touchCount <= 0))
             {
-                if (targetSeek > 0f)
+                if (targetSeek >= 0f)
                 {
                     mpctrl.SetSeekBarValue(targetSeek);
                     targetSeek = -1f;

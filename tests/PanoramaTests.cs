@@ -153,6 +153,19 @@ public class PanoramaTests : SceneTest
     }
 
     [Fact]
+    public void HiddenAccessPinTakesNoTap()
+    {
+        Build();
+        var hp = Make("HP", holder.GetChild(0).GetChild(0), typeof(HandicappedPin), typeof(SpriteRenderer), typeof(BoxCollider2D));
+        (hp.GetComponent<HandicappedPin>().sceneNr, hp.GetComponent<HandicappedPin>().transitionNr) = (0, 11);
+        hp.SetActive(true);
+        EngineHost.Frame();
+        EngineHost.Click(hp);
+        EngineHost.Frames(40);
+        Assert.Equal(0, sh.currentIndex);
+    }
+
+    [Fact]
     public void DragAndGyroscopeTurnThePanoramaAndTiltTheCameraWithinTheClamp()
     {
         Build();

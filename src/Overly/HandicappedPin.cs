@@ -25,6 +25,7 @@ namespace Overly
 
         private void OnMouseDown()
         {
+            if (!sr.enabled) return;
             Debug.Log("qwerty");
             sh.TranzitionTo(transitionNr);
         }

@@ -157,7 +157,8 @@ public class PanoramaTests : SceneTest
     {
         Build();
         var hp = Make("HP", holder.GetChild(0).GetChild(0), typeof(HandicappedPin), typeof(SpriteRenderer), typeof(BoxCollider2D));
-        (hp.GetComponent<HandicappedPin>().sceneNr, hp.GetComponent<HandicappedPin>().transitionNr) = (0, 11);
+        var pin = hp.GetComponent<HandicappedPin>();
+        (pin.sceneNr, pin.transitionNr) = (0, 11);
         hp.SetActive(true);
         EngineHost.Frame();
         EngineHost.Click(hp);

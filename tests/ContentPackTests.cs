@@ -175,6 +175,10 @@ namespace Overly.Tests
             Assert.False(b.GetComponent<BoxCollider2D>().enabled);
             Assert.Contains(Errors, l => l.Contains("Texture sphere not found for 0xc"));
             Assert.Equal(new[] { "0xa", "0xb" }, ((List<GameObject>)Get(SphereHandler.instance, "activePins")).Select(p => p.name));
+
+            SphereHandler.instance.PutBackInPool(a.gameObject);
+            EventHandler.Broadcast(eventChannels.configChannel, configChannelEvents.loadedFile, new eventArgExtend());
+            Assert.Same(spheres.GetChild(0).GetChild(0), Pin("0xa").transform.parent);
         }
 
         [Fact]
@@ -209,7 +213,7 @@ namespace Overly.Tests
             probe.Stop();
             Pack("0xa", "a1.png");
             App(Loc("0xa", "hall", $"http://127.0.0.1:{port}/0xa.json"));
-            EngineHost.Frames(10);
+            Assert.True(EngineHost.RunUntil(() => Errors.Any(l => l.Contains("refused"))));
             Pin("0xa").CheckStatus();
             EngineHost.Frames(10);
             Assert.Contains(Errors, l => l.Contains("refused"));
@@ -219,6 +223,26 @@ namespace Overly.Tests
             Assert.Equal(2, Paths("0xa").Count);
             foreach (var path in Paths("0xa").Values)
                 Assert.Contains(path, File.ReadAllText(Remote + ".json"));
+        }
+
+        [Fact]
+        public void MissingFileAndEmptyPackAreNotTakenAsDoneAndAnOfflineCheckKeepsTheFiles()
+        {
+            Pack("0xa", "a1.png");
+            File.Delete(Path.Combine(site, "a1.png"));
+            File.WriteAllText(Path.Combine(site, "0xe.json"), "{}");
+            App(Loc("0xa", "hall", Url + "0xa.json"), Loc("0xe", "hall", Url + "0xe.json"));
+            Assert.True(EngineHost.RunUntil(() => EngineHost.Logs.Contains("0xe is 100% done") && EngineHost.Logs.Contains("0xa is 50% done")));
+            var video = Paths("0xa")[Url + "0xa.mp4"];
+            Assert.Equal("", Paths("0xa")[Url + "a1.png"]);
+
+            server.Dispose();
+            Restart("a1.png");
+            Assert.True(EngineHost.RunUntil(() => EngineHost.Logs.Contains("Thread finished")));
+            EngineHost.Frames(5);
+            Assert.Equal(video, Paths("0xa")[Url + "0xa.mp4"]);
+            Assert.True(File.Exists(video));
+            Assert.Equal(File.ReadAllText(Path.Combine(site, "0xa.json")), File.ReadAllText(Path.Combine(dataPath, "Cached", "0xa.json")));
         }
 
         [Fact]

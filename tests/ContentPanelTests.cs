@@ -98,6 +98,18 @@ public class ContentPanelTests : SceneTest
     }
 
     [Fact]
+    public void ContentWithoutTitleLocalMainImageOrItsAnimatorStillShowsItsTextAndGallery()
+    {
+        Open();
+        Logs.Clear();
+        cc.NewContent(DataHolder.LoadFromJson(@"{""mainImage"":""x/gone.png"",""interractType"":1,""galleryList"":[{""path"":""x/b.png"",""ENG"":""B""}],
+            ""attachedTexts"":[{""tag"":""$text$"",""ENG"":""Hey""}]}"), new Local("0xbbb"), "0xbbb");
+        Frames(60);
+        Assert.Equal(("Hey", "B"), (text.text, caption.text));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
     public void CarouselFollowsTheSwipeMagnetisesAndShowsTheSelectedSprite()
     {
         var root = Make("Carousel", null, typeof(RectTransform), typeof(GalleryHandler)).transform;

@@ -114,7 +114,7 @@ namespace Overly
                 {
                     Debug.LogError(newHolder.name + " does not have a valid interract type associated with it");
                 }
-                activeContent = contentAnimators.Find(x => x.variant == newHolder.interractType).associatedAnimator;
+                activeContent = contentAnimators.Find(x => x.variant == newHolder.interractType)?.associatedAnimator;
             }
 
             RefreshTexts(actives[1] == '1');
@@ -166,7 +166,7 @@ namespace Overly
 
             if (hasLong && allText.FindIndex(x => x.tag == "$text$") >= 0)
             {
-                string helper = allText.Find(x => x.tag == "$text$").textHolder.Find(x => x.localeName == currentLocale).heldText;
+                string helper = allText.Find(x => x.tag == "$text$").textHolder.Find(x => x.localeName == currentLocale)?.heldText ?? string.Empty;
                 helper = helper.Replace("${Name}", "<b><size=" + (_textContent.fontSize + 4) + ">" + NameHolder.instance.userName + "</size></b>");
                 _textContent.text = helper;
             }
@@ -189,7 +189,7 @@ namespace Overly
             }
             else
             {
-                _title.text = _textTitle.text = allText.Find(x => x.tag == "$title$").textHolder.Find(x => x.localeName == currentLocale).heldText;
+                _title.text = _textTitle.text = allText.Find(x => x.tag == "$title$")?.textHolder.Find(x => x.localeName == currentLocale)?.heldText;
             }
         }
 
@@ -199,9 +199,14 @@ namespace Overly
             PackDownloader.LocalData.ContentData data = localData.listOfImageData.Find(x => x.url == hold);
 
             Sprite mainImage = new Sprite();
-            Debug.Log("file://" + data.path);
+            Debug.Log("file://" + data?.path);
 
-            Texture2D SpriteTexture = LoadTexture(data.path);
+            Texture2D SpriteTexture = LoadTexture(data?.path);
+
+            if (SpriteTexture == null)
+            {
+                yield break;
+            }
 
             mainImage = Sprite.Create(SpriteTexture, new Rect(0, 0, 
                 SpriteTexture.width,

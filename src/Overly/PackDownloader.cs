@@ -66,7 +66,8 @@ namespace Overly
 
         public LocalData GetDataByUUID(string uuid)
         {
-            LocalData data = localBeaconData.Find(x => x.instanceID == uuid);
+            LocalData data;
+            lock (localBeaconData) data = localBeaconData.Find(x => x.instanceID == uuid);
 
             if (data != null && data.listOfVideoData.Count > 0 && String.IsNullOrEmpty(data.listOfVideoData[data.listOfVideoData.Count - 1].url))
             {
@@ -91,15 +92,15 @@ namespace Overly
 
             readingThread.Start();
 
-            StartCoroutine(DownloadData());
-            StartCoroutine(PriorityQueue());
-
             while (readingThread.IsAlive)
             {
                 yield return null;
             }
 
             Debug.Log("Thread finished");
+
+            StartCoroutine(DownloadData());
+            StartCoroutine(PriorityQueue());
 
             StartCoroutine(CheckForUpdate());
 
@@ -267,7 +268,7 @@ namespace Overly
                     yield return null;
                 }
 
-                if (req.isNetworkError)
+                if (req.isNetworkError || req.isHttpError)
                 {
                     Debug.LogError(req.error);
                 }
@@ -321,6 +322,11 @@ namespace Overly
 
             foreach (LocalData.ContentData d in data.listOfImageData)
             {
+                if (String.IsNullOrEmpty(d.url))
+                {
+                    continue;
+                }
+
                 if (String.IsNullOrEmpty(d.path) || !File.Exists(d.path))
                 {
                     DownloadQueue toD = MarkForDownload(d, data, ".jpg", data.listOfImageData);
@@ -360,6 +366,12 @@ namespace Overly
                     req.disposeDownloadHandlerOnDispose = true;
 
                     yield return req.Send();
+
+                    if (req.isNetworkError || req.isHttpError)
+                    {
+                        Debug.LogError(req.error);
+                        continue;
+                    }
 
                     string json = req.downloadHandler.text;
 
@@ -452,16 +464,15 @@ namespace Overly
 
         private void ReadFiles()
         {
-            try
+            foreach (KeyValuePair<string, ObjectDescriptor> keyValuePair in dict)
             {
-                foreach (KeyValuePair<string, ObjectDescriptor> keyValuePair in dict)
+                try
                 {
                     
                     if (File.Exists(persistentDataPath + $"/RemoteData/{keyValuePair.Key}.json"))
                     {
                         LocalData localData =
                             ReadFromFile(persistentDataPath + $"/RemoteData/{keyValuePair.Key}.json");
-                        localBeaconData.Add(localData);
 
                         foreach (LocalData.ContentData image in localData.listOfImageData)
                         {
@@ -489,7 +500,8 @@ namespace Overly
                                 );
                             }
                         }
-                        
+
+                        lock (localBeaconData) localBeaconData.Add(localData);
                         checkUpdate.Enqueue(keyValuePair.Value);
                     }
                     else
@@ -502,13 +514,14 @@ namespace Overly
                         Debug.Log(keyValuePair.Key);
                         toGet.Enqueue(keyValuePair.Value);
                     }
-
-                    pinsToCheck.Add(keyValuePair.Key);
                 }
-            }
-            catch (Exception e)
-            {
-                Debug.Log(e);
+                catch (Exception e)
+                {
+                    Debug.Log(e);
+                    toGet.Enqueue(keyValuePair.Value);
+                }
+
+                pinsToCheck.Add(keyValuePair.Key);
             }
         }
 

@@ -68,7 +68,7 @@ namespace Overly
             float missingCount = fromDownloader.listOfVideoData.FindAll(x => String.IsNullOrEmpty(x.path)).Count;
             missingCount += fromDownloader.listOfImageData.FindAll(x => String.IsNullOrEmpty(x.path)).Count;
 
-            percDone = 1 - missingCount / allCount;
+            percDone = allCount == 0 ? 1 : 1 - missingCount / allCount;
             
             Debug.Log(name + " is " + (percDone * 100).ToString("F0") + "% done");
 
@@ -220,7 +220,7 @@ namespace Overly
                 inact.color = Vector4.Lerp(current, target, time);
                 lightbulb.localPosition = Vector2.Lerp(startPos, targetPos, time);
                 yield return null;
-            } while (time < 1f);
+            } while (direction > 0f ? time > 0f : time < 1f);
             
             inactive.SetActive(false);
         }

@@ -351,6 +351,7 @@ namespace Overly
             if (pinPool.Contains(reject))
             {
                 reject.transform.SetParent(inActiveHolder);
+                activePins.Remove(reject);
                 availPins.Enqueue(reject);
             }
         }

@@ -28,6 +28,7 @@ namespace UnityEngine.Networking
 
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
         public bool isNetworkError { get; private set; }
+        public bool isHttpError { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public bool disposeDownloadHandlerOnDispose { get; set; }
@@ -45,6 +46,7 @@ namespace UnityEngine.Networking
             string failure;
             downloadHandler.data = Fetch(url, out networkError, out failure);
             isNetworkError = networkError;
+            isHttpError = !networkError && failure != null;
             error = failure;
             isDone = true;
             return new UnityWebRequestAsyncOperation { isDone = true };

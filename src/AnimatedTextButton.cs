@@ -34,11 +34,13 @@ public class AnimatedTextButton : MonoBehaviour {
 
     public void Red()
     {
+        StopAllCoroutines();
         StartCoroutine(ResetToDefault(RedColor));
     }
 
     public void Green()
     {
+        StopAllCoroutines();
         StartCoroutine(ResetToDefault(GreenColor));
     }
 

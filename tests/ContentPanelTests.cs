@@ -110,6 +110,23 @@ public class ContentPanelTests : SceneTest
     }
 
     [Fact]
+    public void GallerySwipedOrReplacedWhileLoadingEndsOnTheNewImages()
+    {
+        Open();
+        Logs.Clear();
+        ImageHolder[] Gallery(params string[] names) => DataHolder.LoadFromJson(@"{""galleryList"":[" +
+            string.Join(",", names.Select(n => $@"{{""path"":""{dataPath}/{n}.png"",""ENG"":""{n}""}}")) + "]}").GetGalleryArray();
+        gc.SetNewGallery(Gallery("a", "b", "c"));
+        gc.UpdateXOffset(0.2f);
+        Frame(1f);
+        Frames(5);
+        gc.SetNewGallery(Gallery("b"));
+        Frames(60);
+        Assert.Equal((10, "b"), (((Texture2D)pic.GetComponent<RawImage>().texture).width, caption.text));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
     public void CarouselFollowsTheSwipeMagnetisesAndShowsTheSelectedSprite()
     {
         var root = Make("Carousel", null, typeof(RectTransform), typeof(GalleryHandler)).transform;

@@ -95,24 +95,24 @@ public class OnboardingTests : SceneTest
     }
 
     [Fact]
-    public void UpdateLocalesGoesPastAMissingEntry()
+    public void UpdateLocalesGoesPastAMissingEntryOrLocale()
     {
         var panel = Make("Panel");
-        var texts = new[] { Add<Text>("Title"), Add<Text>("Hint"), Add<Text>("Body", Make("Group", panel.transform).transform) };
+        var texts = new[] { Add<Text>("Title"), Add<Text>("Hint"), Add<Text>("Note"), Add<Text>("Body", Make("Group", panel.transform).transform) };
         foreach (var t in texts)
             t.tag = "Localize";
         var selector = Script<LanguageSelector>("Language");
-        foreach (var n in new[] { "Title", "Body" })
+        foreach (var n in new[] { "Title", "Note", "Body" })
         {
             var entry = Entry(selector, "localizedStrings", "name", n);
             Entry(entry, "locales", "locale", "LV", "localeString", n + " lv");
-            Entry(entry, "locales", "locale", "ENG", "localeString", n + " eng");
+            Entry(entry, "locales", "locale", n == "Note" ? "RUS" : "ENG", "localeString", n + " eng");
         }
         Set(selector, "inactiveAtStart", new[] { panel.transform }).gameObject.SetActive(true);
         Frame();
 
         selector.UpdateLocales("ENG");
-        Assert.Equal(new[] { "Title eng", "", "Body eng" }, texts.Select(t => t.text));
+        Assert.Equal(new[] { "Title eng", "", "", "Body eng" }, texts.Select(t => t.text));
         Assert.Contains(Errors, e => e.Contains("Hint"));
         Assert.Equal("ENG", selector.currLocale);
     }

@@ -184,7 +184,7 @@ public class PanoramaTests : SceneTest
         EngineHost.SetGyro(true, new Vector3(-1, 1, 0));
         EngineHost.Frames(3);
         Assert.True(pan.rotation == Quaternion.AngleAxis(9.148f + 3 / 30f * Mathf.Rad2Deg, Vector3.up));
-        Assert.True(cam.rotation == Quaternion.AngleAxis(28.5f, Vector3.left));
+        Assert.True(cam.rotation == Quaternion.AngleAxis(30 - 1.5f / 30f * Mathf.Rad2Deg, Vector3.left));
     }
 
     [Theory, InlineData(false), InlineData(true)]

@@ -37,6 +37,7 @@ namespace Overly{
         bool letDrag = true;
         Vector2 lastPos;
         int index;
+        Coroutine loader;
 
         private void Update(){
             scrollRekt.enabled = isZoomed;
@@ -103,7 +104,7 @@ namespace Overly{
         }
         //for dragging things around
         public void UpdateXOffset(float x){
-            if(letDrag){
+            if(letDrag && Array.TrueForAll(contentSprites, s => s.used != null)){
                 xOffset += x;
                 centerTransform.localScale = Vector2.Lerp(noScale, fullScale, scaleCurve.Evaluate(xOffset));
                 centerTransform.pivot = Vector2.Lerp(leftPivot, rightPivot, pivotCurve.Evaluate(xOffset));
@@ -173,7 +174,10 @@ namespace Overly{
             }
            
             contentSprites = newSprites;
-            StartCoroutine(GalleryLoad());
+            if(loader != null){
+                StopCoroutine(loader);
+            }
+            loader = StartCoroutine(GalleryLoad());
             var rawPos = GetComponentsInChildren<RawImagePositioner>();
             foreach(var raw in rawPos){
                 raw.SetParentSize();
@@ -187,6 +191,7 @@ namespace Overly{
                 yield return www;
                 Texture2D tex = new Texture2D(2, 2);
                 www.LoadImageIntoTexture(tex);
+                www.Dispose();
 
                 if(tex != null){
                     contentSprites[i].used = tex;

@@ -36,6 +36,7 @@ namespace Overly
 
         private float currentControlTimeOut;
         private bool isActive;
+        private Coroutine prettifier;
 
 
         private void Start()
@@ -125,7 +126,11 @@ namespace Overly
         public void PlayVideo()
         {
             isActive = true;
-            StartCoroutine(Prettifier());
+            if (prettifier != null)
+            {
+                StopCoroutine(prettifier);
+            }
+            prettifier = StartCoroutine(Prettifier());
         }
 
         public void ClosePlayer()
@@ -189,10 +194,14 @@ namespace Overly
             holder.CrossFadeColor(new Color(.3f, .3f, .3f, 1f), 1f, true, false);
 
             yield return new WaitForSeconds(1f);
-            mpctrl.Load("file://" + videoURLs[currentIndex]);
+            mpctrl.Load(videoURLs[currentIndex].Contains("://") ? videoURLs[currentIndex] : "file://" + videoURLs[currentIndex]);
 
             while (mpctrl.GetCurrentState() != MediaPlayerCtrl.MEDIAPLAYER_STATE.READY)
             {
+                if (mpctrl.GetCurrentState() == MediaPlayerCtrl.MEDIAPLAYER_STATE.ERROR)
+                {
+                    yield break;
+                }
                 yield return null;
             }
 

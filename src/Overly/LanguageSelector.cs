@@ -53,7 +53,7 @@ namespace Overly
                 }
 
                 var strs = localizedStrings.Find(x => x.name == g.name);
-                txt.text = strs.locales.Find(x => x.locale == newLocale).localeString;
+                txt.text = strs.locales.Find(x => x.locale == newLocale)?.localeString ?? txt.text;
             }
 
             Analytics.LogEvent("Locale", "SetLocale", newLocale, 0);

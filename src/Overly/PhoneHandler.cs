@@ -102,7 +102,10 @@ namespace Overly
             sauceClicks.PlayOneShot(hangUp);
             float time = 0;
             sauce.volume = 1;
-            sauce.Play();
+            if (!sauce.isPlaying)
+            {
+                sauce.Play();
+            }
             
             do
             {
@@ -118,13 +121,13 @@ namespace Overly
         {
             if (isCalling == false)
             {
-                Analytics.LogEvent("Phone", "Deny", "WithoutPickUp", timeOfUse);
+                Analytics.LogEvent("Phone", "Deny", "WithPickUp", timeOfUse);
                 
                 StartCoroutine(SoundFadeOut());
             }
             else
             {
-                Analytics.LogEvent("Phone", "Deny", "WithPickUp", timeOfUse);
+                Analytics.LogEvent("Phone", "Deny", "WithoutPickUp", timeOfUse);
                 
                 sauce.Stop();
             }

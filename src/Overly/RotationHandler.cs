@@ -61,7 +61,7 @@ namespace Overly
         {
             Vector3 fromGyro = Input.gyro.rotationRateUnbiased;
             float rotY = fromGyro.y * Time.deltaTime * Mathf.Rad2Deg;
-            totalX += fromGyro.x;
+            totalX += fromGyro.x * Time.deltaTime * Mathf.Rad2Deg;
             totalX = Mathf.Clamp (totalX, -60f, 60f);
             if (lockRotation)
             {

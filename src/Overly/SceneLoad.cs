@@ -26,6 +26,7 @@ namespace Overly
 
         private void SceneManager_sceneLoaded(Scene arg0, LoadSceneMode arg1)
         {
+            SceneManager.sceneLoaded -= SceneManager_sceneLoaded;
             lineAnim.SetTrigger("SceneLoaded");
         }
 

@@ -83,7 +83,7 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine
 {
-    public class WWW : CustomYieldInstruction
+    public class WWW : CustomYieldInstruction, IDisposable
     {
         private readonly byte[] data;
 
@@ -99,5 +99,9 @@ namespace UnityEngine
         public override bool keepWaiting => !isDone;
 
         public void LoadImageIntoTexture(Texture2D texture) => texture.LoadImage(data);
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -256,6 +256,12 @@ namespace UnityEngine
         {
             PlayerLoop.StopCoroutines(this);
         }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null)
+                routine.done = true;
+        }
     }
 
     public class ScriptableObject : Object

@@ -226,7 +226,7 @@ public class ConfigurationToolTests : SceneTest
         Assert.Equal("None", box.text);
         checks[0].isOn = checks[2].isOn = true;
         EngineHost.Frame();
-        Assert.Equal("A, C, ", box.text);
+        Assert.Equal("A, C", box.text);
         checks[1].isOn = true;
         EngineHost.Frame();
         Assert.Equal("Everything", box.text);

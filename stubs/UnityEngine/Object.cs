@@ -272,6 +272,11 @@ namespace UnityEngine
         }
     }
 
+    public enum Space
+    {
+        World, Self
+    }
+
     public class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform parentTransform;
@@ -367,6 +372,14 @@ namespace UnityEngine
         public void Rotate(Vector3 axis, float angle)
         {
             localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        }
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.World)
+                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+            else
+                Rotate(axis, angle);
         }
 
         public int childCount => children.Count;

@@ -32,6 +32,7 @@ namespace Overly.Configuration
         /// </summary>
         private Dictionary<string, HolderHolder> objects = new Dictionary<string, HolderHolder>();
         private bool isScanning = false;
+        private BluetoothState.BluetoothStateChanged onBluetoothState;
         
         // Start is called before the first frame update
         private void Start()
@@ -42,7 +43,7 @@ namespace Overly.Configuration
             Screen.orientation = ScreenOrientation.LandscapeLeft;
             // The button is interactable only while the state is POWERED_OFF; UNSUPPORTED logs an
             // error and leaves the button as it was.
-            BluetoothState.BluetoothStateChangedEvent += (BluetoothLowEnergyState state) =>
+            BluetoothState.BluetoothStateChangedEvent += onBluetoothState = (BluetoothLowEnergyState state) =>
             {
                 if (state == BluetoothLowEnergyState.UNSUPPORTED)
                 {
@@ -57,6 +58,11 @@ namespace Overly.Configuration
             };
 
             BluetoothState.Init();
+        }
+
+        private void OnDestroy()
+        {
+            BluetoothState.BluetoothStateChangedEvent -= onBluetoothState;
         }
         
         /// <summary>

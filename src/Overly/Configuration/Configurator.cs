@@ -77,7 +77,7 @@ namespace Overly.Configuration
             // the remaining toggles unchanged.
             DecodeValues("0000");
             sphereRend.material.mainTexture = textures[0];
-            sphereTrans.rotation = new Quaternion();
+            sphereTrans.rotation = Quaternion.identity;
             currentConfig = uuid;
             // A new configuration always puts the marker at canvas position (100, 100).
             blip.anchoredPosition = new Vector2(100, 100);

@@ -36,9 +36,8 @@ namespace Overly.Configuration
                 if (toggles[i].isOn)
                 {
                     counter++;
-                    // Each checked label is followed by ", ", so two of three checked reads like
-                    // "A, B, ".
-                    toDisplay += toggles[i].GetComponentInChildren<Text>().text + ", ";
+                    // Checked labels are joined by ", ", so two of three checked reads like "A, B".
+                    toDisplay += (counter > 1 ? ", " : string.Empty) + toggles[i].GetComponentInChildren<Text>().text;
                 }
             }
 
@@ -60,6 +59,7 @@ namespace Overly.Configuration
             float sizeModifier = dropDown.sizeDelta.y;
             var time = (sizeModifier > 100.0f) ? 0.5f : 0.0f;
             int modifier = (time == 0.5f) ? -1 : 1;
+            StopAllCoroutines();
             StartCoroutine(OpenClose(time, modifier));
         }
         

@@ -41,7 +41,7 @@ namespace Overly.Configuration
                 Vector2 delta = eventData.delta;
                 // Horizontal pointer movement in pixels times rotationSpeed gives the degrees to
                 // turn around this object's up axis; vertical movement is ignored.
-                sphere.Rotate(transform.up, delta.x * rotationSpeed);
+                sphere.Rotate(transform.up, delta.x * rotationSpeed, Space.World);
             }
         }
     }

@@ -78,7 +78,7 @@ namespace Overly.Configuration
             string texName = (string) arr[3];
             Quaternion rotation = (Quaternion) arr[4];
             // Index 5 is the range field's text from SaveEdit and is passed on as a string.
-            string attached = (string) arr[5];
+            string range = (string) arr[5];
             Vector3 blipPosition = (Vector3) arr[6];
             
             // An edit for an id with no row yet creates one directly as configured; an existing
@@ -93,7 +93,7 @@ namespace Overly.Configuration
                 type,
                 texName,
                 url,
-                attached,
+                range,
                 blipPosition);
 
             var texts = objects[uuid.ToLower()].texts;

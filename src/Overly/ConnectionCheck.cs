@@ -73,10 +73,9 @@ namespace Overly
             BluetoothState.BluetoothStateChangedEvent += CheckBluetoothState;
             BluetoothState.Init();
             CheckBluetoothState(BluetoothState.GetBluetoothLEStatus());
-            bool isActive = isInternet;
             foreach (Image img in wifiImages)
             {
-                img.color = isActive ? wifiActive : Color.white;
+                img.color = isInternet ? wifiActive : Color.white;
             }
         }
 

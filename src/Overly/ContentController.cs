@@ -104,7 +104,6 @@ namespace Overly
             _currentHolder = newHolder;
             _mainImage.sprite = null;
 
-            string currentLocale = LanguageSelector.instance.currLocale;
             StartCoroutine(LoadMainImage(newHolder, localData));
 
             char[] actives = _content.ToCharArray();
@@ -198,7 +197,6 @@ namespace Overly
             string hold = newHolder.GetMainImage();
             PackDownloader.LocalData.ContentData data = localData.listOfImageData.Find(x => x.url == hold);
 
-            Sprite mainImage = new Sprite();
             Debug.Log("file://" + data?.path);
 
             Texture2D SpriteTexture = LoadTexture(data?.path);
@@ -208,7 +206,7 @@ namespace Overly
                 yield break;
             }
 
-            mainImage = Sprite.Create(SpriteTexture, new Rect(0, 0, 
+            Sprite mainImage = Sprite.Create(SpriteTexture, new Rect(0, 0, 
                 SpriteTexture.width,
                 SpriteTexture.height), new Vector2(0, 0));
 

@@ -136,7 +136,7 @@ namespace Overly
 
             // Analytics
             Analytics.LogTiming("FishGame", timeOfUse, "Close", "GameEnd");
-            Analytics.LogEvent("FishGame", "GameOver", "WithScore", (long)CurrentScores);
+            Analytics.LogEvent("FishGame", "GameOver", "WithScore", CurrentScores);
 
             // SpawnedFishesCount equals the total here, so this is the last fish.
             GetCurrentFish.gameObject.SetActive(false);

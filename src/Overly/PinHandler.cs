@@ -140,7 +140,7 @@ namespace Overly
 
         [Obsolete ("No longer used in favour of a caching method")]
         IEnumerator DownloadData(string uri) {
-            // 0.4: Retrieve data from URL/URI
+            // Retrieve data from URL/URI
             Debug.Log("Starting download from " + uri);
  
             using (UnityWebRequest req = UnityWebRequest.Get(uri)) {

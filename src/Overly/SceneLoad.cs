@@ -20,7 +20,7 @@ namespace Overly
         public void FromAnimation()
         {
             //Load the main scene.
-            var scene = SceneManager.LoadSceneAsync("main", LoadSceneMode.Single);
+            SceneManager.LoadSceneAsync("main", LoadSceneMode.Single);
             SceneManager.sceneLoaded += SceneManager_sceneLoaded;
         }
 
